@@ -1,0 +1,87 @@
+using System.Diagnostics;
+using System.IO.Pipes;
+using System.Text;
+using System.Text.Json;
+
+namespace TalnoFen.Tests;
+
+/// <summary>The bridge as the browser starts it: framed JSON on stdin/stdout, the widget on the pipe.</summary>
+public sealed class BridgeTests : IDisposable
+{
+    private readonly Process _bridge = Repo.Start("dotnet",
+        "\"" + Path.Combine(Repo.Output("003_part", "net10.0"), "MiveniaBridge.dll") + "\"", redirectInput: true);
+
+    public void Dispose()
+    {
+        if (!_bridge.HasExited) _bridge.Kill();
+        _bridge.Dispose();
+    }
+
+    private static async Task<NamedPipeClientStream> ConnectWidgetAsync()
+    {
+        var pipe = new NamedPipeClientStream(".", "MiveniaPipe", PipeDirection.InOut);
+        await pipe.ConnectAsync(10000);
+        // The bridge marks the pipe connected only after WaitForConnection returns.
+        await Task.Delay(300);
+        return pipe;
+    }
+
+    private void WriteFramed(string json)
+    {
+        var body = Encoding.UTF8.GetBytes(json);
+        var stdin = _bridge.StandardInput.BaseStream;
+        stdin.Write(BitConverter.GetBytes(body.Length));
+        stdin.Write(body);
+        stdin.Flush();
+    }
+
+    private string ReadFramed()
+    {
+        var stdout = _bridge.StandardOutput.BaseStream;
+        var length = BitConverter.ToInt32(ReadExactly(stdout, 4));
+        return Encoding.UTF8.GetString(ReadExactly(stdout, length));
+    }
+
+    private static byte[] ReadExactly(Stream stream, int count)
+    {
+        var buffer = new byte[count];
+        stream.ReadExactlyAsync(buffer).AsTask().Wait(TimeSpan.FromSeconds(10));
+        return buffer;
+    }
+
+    [Fact]
+    public async Task ExtensionMessageReachesWidgetAndIsAcknowledged()
+    {
+        using var pipe = await ConnectWidgetAsync();
+        WriteFramed("{\"action\":\"tabFocused\",\"url\":\"https://cal.mivenia.de\"}");
+
+        using var reader = new StreamReader(pipe, Encoding.UTF8);
+        var line = await reader.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal("{\"action\":\"tabFocused\",\"url\":\"https://cal.mivenia.de\"}", line);
+        Assert.Equal("{\"reply\":\"ok\"}", ReadFramed());
+    }
+
+    [Fact]
+    public async Task WidgetLineReachesExtensionFramed()
+    {
+        using var pipe = await ConnectWidgetAsync();
+        // Written the way BrowserTabManager.OpenOrFocusTab writes it.
+        using (var writer = new StreamWriter(pipe, Encoding.UTF8, leaveOpen: true) { AutoFlush = true })
+        {
+            var json = JsonSerializer.Serialize(new { action = "openOrFocus", baseUrl = "https://cal.mivenia.de", targetUrl = "https://cal.mivenia.de/calendr?calendarView=listDay" });
+            await writer.WriteLineAsync(json);
+        }
+
+        using var message = JsonDocument.Parse(ReadFramed());
+        Assert.Equal("openOrFocus", message.RootElement.GetProperty("action").GetString());
+        Assert.Equal("https://cal.mivenia.de", message.RootElement.GetProperty("baseUrl").GetString());
+        Assert.Equal("https://cal.mivenia.de/calendr?calendarView=listDay", message.RootElement.GetProperty("targetUrl").GetString());
+    }
+
+    [Fact]
+    public void ClosingStdinEndsTheBridge()
+    {
+        _bridge.StandardInput.Close();
+        Assert.True(_bridge.WaitForExit(10000));
+    }
+}
