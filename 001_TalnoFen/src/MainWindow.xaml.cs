@@ -114,7 +114,7 @@ namespace TalnoFen
             _fgTimer.Start();
 
             var version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "?";
-            MiveniaLog.Info($"Widget started version={version} pvs={global::TalnoFen.Properties.Settings.Default.PVS}");
+            MiveniaLog.Info($"Widget started version={version} pvs={(global::TalnoFen.Properties.Settings.Default.PVS)}");
 
             // Cleanup failure must not stop the widget from starting.
             try { LocalDataRetention.RunCleanup(); } catch { }

@@ -612,6 +612,17 @@ namespace TalnoFen
             host.Cursor = CursorForEdge(edge);
         }
 
+        /// <summary>
+        /// The element itself or the nearest parent of type T; content elements such as a Run go
+        /// through their logical parent.
+        /// </summary>
+        private static T? FindAncestor<T>(DependencyObject? current) where T : DependencyObject
+        {
+            while (current != null && current is not T)
+                current = current is Visual ? VisualTreeHelper.GetParent(current) : LogicalTreeHelper.GetParent(current);
+            return current as T;
+        }
+
         private void FieldHost_MouseLeave(object sender, MouseEventArgs e)
         {
             if (sender is not Border host)
@@ -1181,6 +1192,7 @@ namespace TalnoFen
 
         private void PdfScroll_SizeChanged(object sender, SizeChangedEventArgs e)
         {
+            if (_fitPagePending) ZoomFitPage();
         }
 
         private async void Save_Click(object sender, RoutedEventArgs e)
@@ -1250,9 +1262,9 @@ namespace TalnoFen
                     _title,
                     _pdfBytes,
                     overlayFields,
-                    markWorkflowSent: true,
+                    sendNow: true,
                     expiresAfter: BuildExpiresAfter(),
-                    signingDoctorId: signingDoctorId);
+                    doctorId: signingDoctorId);
 
                 if (!ok)
                 {
