@@ -53,8 +53,11 @@ namespace TalnoFen
                     key.DeleteValue(AutostartValue, false);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                // The checkbox goes back to the real Run entry and the user learns why.
+                _mainWindow.Status("Autostart konnte nicht geändert werden: " + ex.Message);
+                _mainWindow.AutoStartCheck.IsChecked = IsAutoStartEnabled();
             }
         }
     }

@@ -95,7 +95,12 @@ namespace TalnoFen
         public static bool BringChromeToFrontMaximized()
         {
             AllowSetForegroundWindow(ASFW_ANY);
-            var chromes = Process.GetProcessesByName("chrome").OrderByDescending(pr => pr.StartTime);
+            // A helper process that has exited meanwhile has no start time and sorts last.
+            var chromes = Process.GetProcessesByName("chrome").OrderByDescending(pr =>
+            {
+                try { return pr.StartTime; }
+                catch { return DateTime.MinValue; }
+            });
             foreach (var chrome in chromes)
             {
                 var hWnd = chrome.MainWindowHandle;

@@ -666,6 +666,9 @@ public static class MiveniaCloudClient
         patchReq.Headers.Authorization = new AuthenticationHeaderValue("Bearer", idToken);
         patchReq.Content = new StringContent(metaJson, Encoding.UTF8, "application/json");
         using var patchResp = await Http.SendAsync(patchReq);
+        if (!patchResp.IsSuccessStatusCode)
+            throw new InvalidOperationException(ParseStorageError(await patchResp.Content.ReadAsStringAsync())
+                ?? $"Download-Token konnte nicht gesetzt werden ({(int)patchResp.StatusCode})");
     }
 
     private static string? ParseStorageError(string json)

@@ -15,6 +15,8 @@ public partial class PatientSelectWindow : Window
     private readonly string _pdfPath;
     private readonly string? _hintLastName;
     private readonly string? _hintFirstName;
+    /// <summary>Counts started searches, so only the latest one fills the grid.</summary>
+    private int _searchVersion;
 
     public PatientSelectWindow(string pdfPath, PvsPatientHint? hint = null)
     {
@@ -80,6 +82,7 @@ public partial class PatientSelectWindow : Window
 
     private async Task SearchAsync()
     {
+        var version = ++_searchVersion;
         StatusText.Text = "Suche…";
         // Old results are cleared before any early return, so a failed or empty search never
         // leaves stale rows selectable.
@@ -98,6 +101,8 @@ public partial class PatientSelectWindow : Window
         }
 
         var (ok, err, list) = await MiveniaCloudClient.SearchPatientsAsync(search);
+        // A newer search started while this one waited; its results win.
+        if (version != _searchVersion) return;
         if (!ok)
         {
             StatusText.Text = err;

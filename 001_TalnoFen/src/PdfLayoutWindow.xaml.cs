@@ -568,7 +568,8 @@ namespace TalnoFen
 
         private void PositionFieldHost(Border host, LayoutFieldModel f)
         {
-            var (_, pageH, _) = _pages[_pageIndex];
+            // Without a loaded page, A4 in points is used, as in AddField.
+            var (_, pageH, _) = _pages.Count > 0 ? _pages[_pageIndex] : (595, 842, null!);
             var screenLeft = f.X * _scale;
             // Field coordinates are in PDF points with the origin at the bottom-left, so the
             // screen top is flipped. Example: pageH 842, Y 100, Height 52, scale 1.5 gives top
@@ -696,7 +697,7 @@ namespace TalnoFen
             var dx = (p.X - _dragStart.X) / _scale;
             var dyScreen = (p.Y - _dragStart.Y) / _scale;
 
-            var (pageW, pageH, _) = _pages[_pageIndex];
+            var (pageW, pageH, _) = _pages.Count > 0 ? _pages[_pageIndex] : (595, 842, null!);
 
             if (_resizing)
             {
@@ -1075,11 +1076,13 @@ namespace TalnoFen
         {
             var field = _fields.Where(f => f.Page == _pageIndex).ToList();
             // ItemsSource is reset to null first so the ListBox rebuilds from the filtered list.
-            // Reassigning only the same contents would not refresh it.
+            // Reassigning only the same contents would not refresh it. Clearing it raises
+            // SelectionChanged, which nulls _selected, so the selection is kept aside first.
+            var selected = _selected;
             FieldsList.ItemsSource = null;
             FieldsList.ItemsSource = field;
-            if (_selected != null && field.Contains(_selected))
-                FieldsList.SelectedItem = _selected;
+            if (selected != null && field.Contains(selected))
+                FieldsList.SelectedItem = selected;
         }
 
         private void PrevPage_Click(object sender, RoutedEventArgs e)

@@ -51,10 +51,13 @@ public static class PendingPrintSignal
             // A missing file means nothing is waiting, so the call returns null without touching
             // the disk further.
             if (!File.Exists(PendingFilePath)) return null;
-            var p = File.ReadAllText(PendingFilePath).Trim();
-            // The signal is deleted only after it has been read. If the read or delete throws, the
-            // catch returns null, and a file still present is picked up on the next call.
-            File.Delete(PendingFilePath);
+            // The signal is first moved aside, so a newer one written meanwhile stays for the next
+            // call; it is deleted only after it has been read. If the move, read or delete throws,
+            // the catch returns null, and a file still present is picked up on the next call.
+            var claimed = PendingFilePath + ".consumed";
+            File.Move(PendingFilePath, claimed, true);
+            var p = File.ReadAllText(claimed).Trim();
+            File.Delete(claimed);
             // A signal holding only whitespace is consumed but reported as no PDF.
             return string.IsNullOrWhiteSpace(p) ? null : p;
         }

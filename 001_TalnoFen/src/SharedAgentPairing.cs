@@ -38,9 +38,9 @@ public static class SharedAgentPairing
             var installed = Path.Combine(AppContext.BaseDirectory, "PvsAgent");
             if (File.Exists(Path.Combine(installed, "StartAgent.ps1"))) return installed;
 
-            // `dotnet run` oder Visual Studio: Skripte liegen beim Projektstamm, nicht im bin/-Ausgabeverzeichnis.
+            // `dotnet run` oder Visual Studio: Skripte liegen beim Projektstamm, drei Ebenen über bin/<Konfiguration>/<Framework>/.
             return Path.GetFullPath(Path.Combine(
-                AppContext.BaseDirectory, "..", "PvsAgent"));
+                AppContext.BaseDirectory, "..", "..", "..", "PvsAgent"));
         }
     }
 
