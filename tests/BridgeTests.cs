@@ -13,7 +13,8 @@ public sealed class BridgeTests : IDisposable
 
     public void Dispose()
     {
-        if (!_bridge.HasExited) _bridge.Kill();
+        // Waiting for the exit keeps the next test's widget from reaching this bridge's pipe.
+        if (!_bridge.HasExited) { _bridge.Kill(); _bridge.WaitForExit(); }
         _bridge.Dispose();
     }
 
@@ -59,6 +60,45 @@ public sealed class BridgeTests : IDisposable
         var line = await reader.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Equal("{\"action\":\"tabFocused\",\"url\":\"https://cal.mivenia.de\"}", line);
         Assert.Equal("{\"reply\":\"ok\"}", ReadFramed());
+
+        // A later line starts with its JSON too, with no byte order mark before it.
+        WriteFramed("{\"action\":\"ping\"}");
+        Assert.Equal("{\"action\":\"ping\"}", await reader.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.Equal("{\"reply\":\"ok\"}", ReadFramed());
+    }
+
+    [Fact]
+    public async Task MessagesBothWaysAtOnceKeepTheirFraming()
+    {
+        _bridge.BeginErrorReadLine();
+        using var pipe = await ConnectWidgetAsync();
+        _ = new StreamReader(pipe, Encoding.UTF8).ReadToEndAsync();
+        var framed = Task.Run(() => Enumerable.Range(0, 2000).Select(_ => ReadFramed()).ToList());
+        var widget = Task.Run(async () =>
+        {
+            var writer = new StreamWriter(pipe, Encoding.UTF8, leaveOpen: true) { AutoFlush = true };
+            for (var i = 0; i < 1000; i++) await writer.WriteLineAsync("{\"action\":\"openOrFocus\",\"baseUrl\":\"https://cal.mivenia.de\"}");
+        });
+        for (var i = 0; i < 1000; i++) WriteFramed("{\"action\":\"tabFocused\"}");
+        await widget;
+
+        // Every framed message on stdout is one whole JSON object: the replies and the widget lines.
+        var messages = await framed.WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.Equal(1000, messages.Count(m => m == "{\"reply\":\"ok\"}"));
+        Assert.Equal(1000, messages.Count(m => m == "{\"action\":\"openOrFocus\",\"baseUrl\":\"https://cal.mivenia.de\"}"));
+    }
+
+    [Fact]
+    public async Task WidgetLeavingWhileMessagesFlowKeepsTheBridgeRunning()
+    {
+        for (var round = 0; round < 30; round++)
+        {
+            var pipe = await ConnectWidgetAsync();
+            pipe.Dispose();
+            for (var i = 0; i < 20; i++) WriteFramed("{\"action\":\"tabFocused\"}");
+            for (var i = 0; i < 20; i++) Assert.Equal("{\"reply\":\"ok\"}", ReadFramed());
+        }
+        Assert.False(_bridge.HasExited);
     }
 
     [Fact]

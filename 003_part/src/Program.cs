@@ -11,6 +11,8 @@ class Program
     private static Stream stdin  = Console.OpenStandardInput();
     private static Stream stdout = Console.OpenStandardOutput();
     private static NamedPipeServerStream? widgetPipe;
+    // The main loop and the widget listener both write to stdout; one message at a time.
+    private static readonly object stdoutLock = new();
 
     static async Task Main()
     {
@@ -62,7 +64,14 @@ class Program
                         while ((line = reader.ReadLine()) != null)
                         {
                             Console.Error.WriteLine($"[Bridge] From Widget: {line}");
-                            WriteNativeMessage(stdout, JsonSerializer.Deserialize<JsonElement>(line));
+                            try
+                            {
+                                WriteNativeMessage(stdout, JsonSerializer.Deserialize<JsonElement>(line));
+                            }
+                            catch (JsonException)
+                            {
+                                Console.Error.WriteLine("[Bridge] Widget line is not JSON, dropped.");
+                            }
                         }
                     }
                 }
@@ -77,12 +86,22 @@ class Program
 
     static async Task SendToWidgetAsync(string json)
     {
-        // With no widget connected the message is dropped, yet the extension still gets "ok".
-        if (widgetPipe != null && widgetPipe.IsConnected)
+        // With no widget connected, or one that leaves during the write, the message is dropped,
+        // yet the extension still gets "ok".
+        var pipe = widgetPipe;
+        if (pipe != null && pipe.IsConnected)
         {
-            // The writer is never disposed, since disposing it would close the shared pipe.
-            var writer = new StreamWriter(widgetPipe, Encoding.UTF8) { AutoFlush = true };
-            await writer.WriteLineAsync(json);
+            try
+            {
+                // The writer is never disposed, since disposing it would close the shared pipe. It
+                // writes no byte order mark, which would otherwise start every line on the pipe.
+                var writer = new StreamWriter(pipe, new UTF8Encoding(false)) { AutoFlush = true };
+                await writer.WriteLineAsync(json);
+            }
+            catch (Exception ex) when (ex is IOException or ObjectDisposedException)
+            {
+                Console.Error.WriteLine("[Bridge] Widget disconnected.");
+            }
         }
     }
 
@@ -92,6 +111,8 @@ class Program
         int read = stream.Read(lenBuf, 0, 4);
         // Zero bytes means the browser closed standard input, ending the main loop.
         if (read == 0) return null;
+        // A prefix split across reads is completed before it is decoded.
+        if (read < 4) stream.ReadExactly(lenBuf, read, 4 - read);
 
         // The prefix is read in native byte order; on little-endian hardware the bytes 10 00 00 00
         // give a length of 16.
@@ -116,8 +137,11 @@ class Program
         byte[] msgBuf = Encoding.UTF8.GetBytes(json);
         byte[] lenBuf = BitConverter.GetBytes(msgBuf.Length);
 
-        stream.Write(lenBuf, 0, 4);
-        stream.Write(msgBuf, 0, msgBuf.Length);
-        stream.Flush();
+        lock (stdoutLock)
+        {
+            stream.Write(lenBuf, 0, 4);
+            stream.Write(msgBuf, 0, msgBuf.Length);
+            stream.Flush();
+        }
     }
 }
