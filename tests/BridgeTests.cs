@@ -9,7 +9,7 @@ namespace TalnoFen.Tests;
 public sealed class BridgeTests : IDisposable
 {
     private readonly Process _bridge = Repo.Start("dotnet",
-        "\"" + Path.Combine(Repo.Output("003_part", "net10.0"), "MiveniaBridge.dll") + "\"", redirectInput: true);
+        "\"" + Path.Combine(Repo.Output("MiveniaBridge", "net10.0"), "MiveniaBridge.dll") + "\"", redirectInput: true);
 
     public void Dispose()
     {

@@ -26,7 +26,7 @@ public sealed class ConnectorTests : IDisposable
         Directory.Delete(_home, true);
     }
 
-    private static string Exe => Path.Combine(Repo.Output("002_T2medConnector", "net48"), "T2medConnector.exe");
+    private static string Exe => Path.Combine(Repo.Output("T2medConnector", "net48"), "T2medConnector.exe");
 
     private Dictionary<string, string> Env(Dictionary<string, string>? more = null)
         => new(more ?? new()) { ["HOME"] = _home };
