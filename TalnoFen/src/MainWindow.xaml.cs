@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Text.Json;
 using System.Windows;
+using TalnoFen.Properties;
 
 namespace TalnoFen
 {
@@ -87,7 +88,7 @@ namespace TalnoFen
                 // Reload before reading ShowInTaskbar and AutoStart, so that values written by
                 // another process since startup are picked up. A failed reload keeps the cached
                 // values.
-                global::TalnoFen.Properties.Settings.Default.Reload();
+                Settings.Default.Reload();
             }
             catch { /* ignore */ }
 
@@ -95,10 +96,10 @@ namespace TalnoFen
             _windowPositionManager.RestoreWindowPosition();
 
             // In Taskleiste anzeigen
-            ShowInTaskbar = global::TalnoFen.Properties.Settings.Default.ShowInTaskbar;
+            ShowInTaskbar = Settings.Default.ShowInTaskbar;
 
             // Autostart sicherstellen
-            Utilities.EnsureAutoStart(global::TalnoFen.Properties.Settings.Default.AutoStart);
+            Utilities.EnsureAutoStart(Settings.Default.AutoStart);
         }
 
         private async void Window_Loaded(object sender, RoutedEventArgs e)
@@ -114,7 +115,7 @@ namespace TalnoFen
             _fgTimer.Start();
 
             var version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "?";
-            MiveniaLog.Info($"Widget started version={version} pvs={(global::TalnoFen.Properties.Settings.Default.PVS)}");
+            MiveniaLog.Info($"Widget started version={version} pvs={(Settings.Default.PVS)}");
 
             // Cleanup failure must not stop the widget from starting.
             try { LocalDataRetention.RunCleanup(); } catch { }
@@ -157,7 +158,7 @@ namespace TalnoFen
             if (_checkingConnector || _closing) return;
             // Practice software without the agent has no ports to probe, so both connector
             // indicators are hidden.
-            if (!SharedAgentPairing.UsesPvsAgent(global::TalnoFen.Properties.Settings.Default.PVS))
+            if (!SharedAgentPairing.UsesPvsAgent(Settings.Default.PVS))
             {
                 ConnectorWarningBar.Visibility = Visibility.Collapsed;
                 SyncProgressPanel.Visibility = Visibility.Collapsed;
@@ -176,7 +177,7 @@ namespace TalnoFen
 
                 // The PVS setting can change in Settings while the probes are awaited, so it is
                 // checked again before the bar is shown.
-                if (!_closing && SharedAgentPairing.UsesPvsAgent(global::TalnoFen.Properties.Settings.Default.PVS))
+                if (!_closing && SharedAgentPairing.UsesPvsAgent(Settings.Default.PVS))
                 {
                     ConnectorWarningBar.Visibility = (results[0] && results[1]) ? Visibility.Collapsed : Visibility.Visible;
                 }
@@ -189,9 +190,9 @@ namespace TalnoFen
                         // Progress is shown only if the status belongs to the currently selected
                         // PVS, client and location. A status from another pairing hides the panel.
                         if (!_closing &&
-                            state.GetProperty("source").GetString() == global::TalnoFen.Properties.Settings.Default.PVS &&
-                            state.GetProperty("clientId").GetString() == global::TalnoFen.Properties.Settings.Default.PairedClientId &&
-                            state.GetProperty("locationId").GetString() == global::TalnoFen.Properties.Settings.Default.PairedLocationId)
+                            state.GetProperty("source").GetString() == Settings.Default.PVS &&
+                            state.GetProperty("clientId").GetString() == Settings.Default.PairedClientId &&
+                            state.GetProperty("locationId").GetString() == Settings.Default.PairedLocationId)
                         {
                             SyncProgressView.Update(
                                 SyncProgressPanel,
@@ -245,7 +246,7 @@ namespace TalnoFen
         {
             // A null setting falls back to the same default as GetSelectedExeName. For cgm_z1 only
             // the patient-bound booking and history buttons are hidden.
-            var pvs = global::TalnoFen.Properties.Settings.Default.PVS ?? "dampsoft_dswin";
+            var pvs = Settings.Default.PVS ?? "dampsoft_dswin";
             var visible = pvs != "cgm_z1" ? Visibility.Visible : Visibility.Collapsed;
             OpenBtn.Visibility = visible;
             HistoryBtn.Visibility = visible;
@@ -359,7 +360,7 @@ namespace TalnoFen
 
                 // Both the source and the copy are marked handled, so neither is picked up again
                 // as a pending print.
-                global::TalnoFen.PendingPrintSignal.MarkHandled(pdfPath);
+                PendingPrintSignal.MarkHandled(pdfPath);
                 PendingPrintSignal.MarkHandled(work);
                 // Auto-hide is paused while the modal dialog is open and resumed in finally on
                 // every path.
@@ -424,7 +425,7 @@ namespace TalnoFen
 
         private async Task<string?> ReadPatientForCalendarAsync(string action)
         {
-            var pvs = global::TalnoFen.Properties.Settings.Default.PVS ?? "";
+            var pvs = Settings.Default.PVS ?? "";
             if (SharedAgentPairing.UsesPvsAgent(pvs))
             {
                 // Reading the context runs off the UI thread so a slow agent does not freeze the
@@ -558,9 +559,9 @@ namespace TalnoFen
                 var patientId = await ReadPatientForCalendarAsync("Termin vereinbaren");
                 if (patientId == null) return;
 
-                var url = $"https://cal.mivenia.de/calendr?extPatId={Uri.EscapeDataString(patientId)}&action=createappointment";
+                var url = $"{MiveniaUrlBase}/calendr?extPatId={Uri.EscapeDataString(patientId)}&action=createappointment";
 
-                await global::TalnoFen.BrowserTabManager.OpenOrFocusTab("https://cal.mivenia.de", url);
+                await BrowserTabManager.OpenOrFocusTab(MiveniaUrlBase, url);
                 MiveniaLog.Info("Termin vereinbaren: Browseraufruf erfolgreich.");
                 Status("");
             }
@@ -625,8 +626,8 @@ namespace TalnoFen
                     return; // Status wurde bereits vom Einlesen gesetzt
                 }
 
-                var url = $"https://cal.mivenia.de/calendr?extPatId={Uri.EscapeDataString(patientId)}&tab=history";
-                await global::TalnoFen.BrowserTabManager.OpenOrFocusTab("https://cal.mivenia.de", url);
+                var url = $"{MiveniaUrlBase}/calendr?extPatId={Uri.EscapeDataString(patientId)}&tab=history";
+                await BrowserTabManager.OpenOrFocusTab(MiveniaUrlBase, url);
                 Status("");
             }
             catch (Exception ex)
@@ -643,9 +644,9 @@ namespace TalnoFen
         {
             try
             {
-                var url = "https://cal.mivenia.de/calendr?calendarView=listDay";
+                var url = MiveniaUrlBase + "/calendr?calendarView=listDay";
                 // Not awaited, so errors raised after the first await are not caught here.
-                global::TalnoFen.BrowserTabManager.OpenOrFocusTab("https://cal.mivenia.de", url);
+                BrowserTabManager.OpenOrFocusTab(MiveniaUrlBase, url);
                 Status("");
             }
             catch (Exception ex)
@@ -672,7 +673,7 @@ namespace TalnoFen
         public static string GetSelectedExeName()
         {
             // Unknown or missing PVS values fall back to the Dampsoft executable name.
-            var pvs = global::TalnoFen.Properties.Settings.Default.PVS ?? "dampsoft_dswin";
+            var pvs = Settings.Default.PVS ?? "dampsoft_dswin";
 
             var exeName = pvs switch
             {
