@@ -26,9 +26,6 @@ public static class MiveniaCloudClient
     private const string FirestoreProjectId = "your-firebase-project";
     private const string StorageBucket = "your-firebase-project.appspot.com";
 
-    /// <summary>Ruft pvsConfigureLocation auf. Alias von ConfigurePvsLocationAsync.</summary>
-    public static Task<(bool ok, string error)> ConfigureDensLocationAsync() => ConfigurePvsLocationAsync();
-
     public static async Task<(bool ok, string error)> ConfigurePvsLocationAsync()
     {
         // A PVS that does not use the agent, or a device that is not paired, is a successful
@@ -48,13 +45,13 @@ public static class MiveniaCloudClient
             // another collection or document, so such values are rejected before any call is made.
             if (clientId.Contains('/') || locationId.Contains('/'))
                 return (false, "Ungültige Standortkopplung.");
-            var url = "https://europe-west3-your-firebase-project.cloudfunctions.net/pvsConfigureLocation";
+            var url = $"https://europe-west3-{FirestoreProjectId}.cloudfunctions.net/pvsConfigureLocation";
             using var req = new HttpRequestMessage(HttpMethod.Post, url);
             req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", idToken);
             req.Content = new StringContent(
                 JsonSerializer.Serialize(new
                 {
-                    locationId = locationId,
+                    locationId,
                     deviceId = Properties.Settings.Default.DeviceId,
                     pvs = Properties.Settings.Default.PVS,
                 }),
@@ -139,14 +136,14 @@ public static class MiveniaCloudClient
                     null);
             }
 
-            // The settings must be saved before ConfigureDensLocationAsync runs, because that
+            // The settings must be saved before ConfigurePvsLocationAsync runs, because that
             // method reads PairedLocationId and DeviceId from Settings.
             Properties.Settings.Default.DeviceId = deviceId;
             Properties.Settings.Default.PairedClientId = clientId;
             Properties.Settings.Default.PairedLocationId = locationId;
             Properties.Settings.Default.Save();
 
-            var pvsSync = await ConfigureDensLocationAsync();
+            var pvsSync = await ConfigurePvsLocationAsync();
             // If the PVS sync fails here, the local pairing is already saved. The deviceId is
             // still returned with the error so the caller knows the device is registered.
             if (!pvsSync.ok)
@@ -451,8 +448,7 @@ public static class MiveniaCloudClient
             {
                 // Fields without an ID get a fresh one, so each overlay entry has an id.
                 var fid = string.IsNullOrWhiteSpace(f.id) ? Guid.NewGuid().ToString("N") : f.id!;
-                var typ = string.IsNullOrWhiteSpace(f.type) ? "signature" : f.type!;
-                var reqBool = f.required;
+                var type = string.IsNullOrWhiteSpace(f.type) ? "signature" : f.type!;
                 // Any inputUser value other than "doctor" is treated as "patient".
                 var user = f.inputUser == "doctor" ? "doctor" : "patient";
                 // The stored signature is stamped only into doctor fields, and only when it is
@@ -465,14 +461,14 @@ public static class MiveniaCloudClient
                         ["fields"] = new Dictionary<string, object?>
                         {
                             ["id"] = FsString(fid),
-                            ["type"] = FsString(typ),
+                            ["type"] = FsString(type),
                             ["page"] = FsInt(f.page),
                             ["x"] = FsDouble(f.x),
                             ["y"] = FsDouble(f.y),
                             ["width"] = FsDouble(f.width),
                             ["height"] = FsDouble(f.height),
                             ["label"] = FsString(f.label ?? "Unterschrift"),
-                            ["required"] = FsBool(reqBool),
+                            ["required"] = FsBool(f.required),
                             ["inputUser"] = FsString(user),
                             ["signature"] = FsString(sigValue),
                         },
@@ -653,7 +649,7 @@ public static class MiveniaCloudClient
             throw new InvalidOperationException(ParseStorageError(body) ?? $"Hochladen fehlgeschlagen ({(int)resp.StatusCode})");
 
         // Set download token metadata so the app can fetch via the standard v0 URL
-        var metaUrl = $"https://firebasestorage.googleapis.com/v0/b/your-firebase-project.appspot.com/o/" +
+        var metaUrl = $"https://firebasestorage.googleapis.com/v0/b/{StorageBucket}/o/" +
                       $"{Uri.EscapeDataString(objectPath)}";
         var metaJson = JsonSerializer.Serialize(new
         {
@@ -662,7 +658,7 @@ public static class MiveniaCloudClient
                 ["firebaseStorageDownloadTokens"] = downloadToken,
             },
         });
-        using var patchReq = new HttpRequestMessage(new HttpMethod("PATCH"), metaUrl);
+        using var patchReq = new HttpRequestMessage(HttpMethod.Patch, metaUrl);
         patchReq.Headers.Authorization = new AuthenticationHeaderValue("Bearer", idToken);
         patchReq.Content = new StringContent(metaJson, Encoding.UTF8, "application/json");
         using var patchResp = await Http.SendAsync(patchReq);
@@ -750,7 +746,7 @@ public static class MiveniaCloudClient
     /// <summary>GET a single Firestore document by path; null if it does not exist.</summary>
     private static async Task<JsonElement?> FirestoreGetDocumentAsync(string idToken, string documentPath)
     {
-        var url = "https://firestore.googleapis.com/v1/projects/your-firebase-project/databases/(default)/documents/" + documentPath;
+        var url = $"https://firestore.googleapis.com/v1/projects/{FirestoreProjectId}/databases/(default)/documents/" + documentPath;
         using var req = new HttpRequestMessage(HttpMethod.Get, url);
         req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", idToken);
         using var resp = await Http.SendAsync(req);
