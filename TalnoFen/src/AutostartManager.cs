@@ -11,8 +11,8 @@ namespace TalnoFen
     public class AutostartManager
     {
         private readonly MainWindow _mainWindow;
-        private const String AutostartRegPath = @"Software\Microsoft\Windows\CurrentVersion\Run";
-        private const String AutostartValue = "TalnoFen";
+        private const string AutostartRegPath = @"Software\Microsoft\Windows\CurrentVersion\Run";
+        private const string AutostartValue = "TalnoFen";
 
         public AutostartManager(MainWindow mainWindow)
         {
@@ -28,7 +28,7 @@ namespace TalnoFen
                 using var key = Registry.CurrentUser.OpenSubKey(AutostartRegPath, false);
                 // Only a non-empty string value counts as enabled; any registry error reads as
                 // disabled.
-                return !String.IsNullOrEmpty(key?.GetValue(AutostartValue) as string);
+                return !string.IsNullOrEmpty(key?.GetValue(AutostartValue) as string);
             }
             catch { return false; }
         }

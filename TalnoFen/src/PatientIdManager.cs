@@ -238,7 +238,7 @@ namespace TalnoFen
             var selected = tab.GetCurrentPropertyValue(SelectionItemPattern.IsSelectedProperty);
             // Reading IsSelected from an element that does not support the pattern returns a
             // non-bool sentinel, which this check treats as not selected.
-            if (selected is bool && (bool)selected)
+            if (selected is true)
             {
                 return true;
             }

@@ -365,8 +365,8 @@ namespace TalnoFen
                 // The file bytes are read once in the constructor and reused both here and for
                 // upload, so the file on disk may change or vanish after opening.
                 using var stream = new MemoryStream(_pdfBytes);
-                var options = new global::PDFtoImage.RenderOptions(Dpi: 144);
-                foreach (var img in global::PDFtoImage.Conversion.ToImages(stream, options: options))
+                var options = new PDFtoImage.RenderOptions(Dpi: 144);
+                foreach (var img in PDFtoImage.Conversion.ToImages(stream, options: options))
                 {
                     using var bmp = img;
                     // The pages are rendered at 144 dpi, so pixels × 72 / 144 gives PDF points.
@@ -1074,14 +1074,14 @@ namespace TalnoFen
 
         private void RefreshFieldsList()
         {
-            var field = _fields.Where(f => f.Page == _pageIndex).ToList();
+            var pageFields = _fields.Where(f => f.Page == _pageIndex).ToList();
             // ItemsSource is reset to null first so the ListBox rebuilds from the filtered list.
             // Reassigning only the same contents would not refresh it. Clearing it raises
             // SelectionChanged, which nulls _selected, so the selection is kept aside first.
             var selected = _selected;
             FieldsList.ItemsSource = null;
-            FieldsList.ItemsSource = field;
-            if (selected != null && field.Contains(selected))
+            FieldsList.ItemsSource = pageFields;
+            if (selected != null && pageFields.Contains(selected))
                 FieldsList.SelectedItem = selected;
         }
 

@@ -58,12 +58,10 @@ internal sealed class ProviderMappingWindow : Window
             TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(0, 8, 0, 16),
         });
-        // This local panel has the same name as the rows field, so the field is written as
-        // this.rows below.
-        var rows = new StackPanel();
+        var rowPanel = new StackPanel();
         root.Children.Add(new ScrollViewer
         {
-            Content = rows,
+            Content = rowPanel,
             MaxHeight = 380,
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
         });
@@ -115,8 +113,8 @@ internal sealed class ProviderMappingWindow : Window
             // nothing is selected and the row fails validation until the user picks one.
             if (current.TryGetProperty(code, out var value))
                 choice.SelectedValue = value.GetString();
-            this.rows.Add((code, choice, name));
-            rows.Children.Add(row);
+            rows.Add((code, choice, name));
+            rowPanel.Children.Add(row);
         }
         root.Children.Add(error);
 

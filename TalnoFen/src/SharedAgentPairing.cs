@@ -100,11 +100,11 @@ public static class SharedAgentPairing
             Directory.CreateDirectory(DirectoryPath);
             if (lastJson != json)
             {
-                var protected_ = Convert.ToBase64String(ProtectedData.Protect(
+                var protectedJson = Convert.ToBase64String(ProtectedData.Protect(
                     Encoding.UTF8.GetBytes(json), null, DataProtectionScope.CurrentUser));
                 // Write to a temporary file and move it over the target, so the agent never reads
                 // a half-written file.
-                File.WriteAllText(StorePath + ".tmp", protected_);
+                File.WriteAllText(StorePath + ".tmp", protectedJson);
                 File.Move(StorePath + ".tmp", StorePath, true);
                 lastJson = json;
             }
