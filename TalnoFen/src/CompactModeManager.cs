@@ -43,8 +43,7 @@ namespace TalnoFen
             try
             {
                 // Settings errors are swallowed and the current mode is kept.
-                bool compact = Settings.Default.IsCompact;
-                SetCompactMode(compact);
+                SetCompactMode(Settings.Default.IsCompact);
             }
             catch { }
         }

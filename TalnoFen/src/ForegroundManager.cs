@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Media.Animation;
 using System.Runtime.InteropServices;
 using TalnoFen.Properties;
-using DoubleAnimation = System.Windows.Media.Animation.DoubleAnimation;
 
 namespace TalnoFen
 {

@@ -272,7 +272,7 @@ namespace TalnoFen
             if (IsPdfDialogOpen) return;
             var pending = PendingPrintSignal.ConsumePending();
             // A pending entry whose file no longer exists is consumed and dropped.
-            if (string.IsNullOrWhiteSpace(pending) || !System.IO.File.Exists(pending)) return;
+            if (string.IsNullOrWhiteSpace(pending) || !File.Exists(pending)) return;
             OpenPdfForSignature(pending);
         }
 
@@ -343,7 +343,7 @@ namespace TalnoFen
         {
             try
             {
-                if (!System.IO.File.Exists(pdfPath))
+                if (!File.Exists(pdfPath))
                 {
                     Status("PDF nicht gefunden.");
                     return;
@@ -675,7 +675,7 @@ namespace TalnoFen
             // Unknown or missing PVS values fall back to the Dampsoft executable name.
             var pvs = Settings.Default.PVS ?? "dampsoft_dswin";
 
-            var exeName = pvs switch
+            return pvs switch
             {
                 "dampsoft_dswin" => DampsoftExeName,
                 "cgm_albis" => CgmAlbisExeName,
@@ -684,8 +684,6 @@ namespace TalnoFen
                 "t2med" => "T2medClient",
                 _ => DampsoftExeName
             };
-
-            return exeName;
         }
 
         public const string DampsoftExeName = "dsprg";

@@ -128,7 +128,7 @@ public partial class PatientSelectWindow : Window
     /// Picks the row to preselect: full name match first, then last name, then first name, else row
     /// 0. With hints "Meier"/"Anna" and rows [Meier Karl, Meier Anna], index 1 wins over index 0.
     /// </summary>
-    private int PreferSelectedIndex(System.Collections.Generic.List<ResolvedPatient> list)
+    private int PreferSelectedIndex(List<ResolvedPatient> list)
     {
         if (list.Count <= 1) return 0;
         var ln = Norm(_hintLastName);
